@@ -6,6 +6,17 @@ using System.Windows.Media;
 namespace DuplicateFinder.App.ViewModels;
 
 /// <summary>
+/// Answer of the delete prompt: Cancel deletes nothing, KeepOne leaves one copy of each fully
+/// selected group, DeleteAll recycles the whole selection.
+/// </summary>
+internal enum DeleteChoice
+{
+    Cancel,
+    KeepOne,
+    DeleteAll,
+}
+
+/// <summary>
 /// Themed confirmation dialog shown before deleting duplicates. Its
 /// Background and Foreground come from the Application brush resources,
 /// so the dialog follows the app's theme instead of the stock MessageBox.

@@ -1,4 +1,5 @@
 using System.Data.OleDb;
+using System.Runtime.InteropServices;
 using Microsoft.Extensions.Logging;
 
 namespace DuplicateFinder.Core.Scanning;
@@ -33,7 +34,8 @@ public sealed class IndexedSearchService(ILogger<IndexedSearchService> logger) :
             }
             return paths;
         }
-        catch (Exception ex) when (ex is OleDbException or InvalidOperationException or InvalidCastException)
+        // OleDbException and COM failures of a missing provider are both ExternalExceptions.
+        catch (Exception ex) when (ex is ExternalException or InvalidOperationException or InvalidCastException)
         {
             logger.LogInformation("Windows Search is not available for {Path}: {Message}", folder, ex.Message);
             return null;
