@@ -199,8 +199,9 @@ public partial class MainViewModel : ObservableObject, IScanUi
             StatusText = "Folder no longer exists: " + path;
             return;
         }
-        // Only permanent deletion asks for confirmation here. Recycling proceeds without a prompt.
-        if (_folderDeletionMode == FolderDeletionMode.Permanent)
+        // Warn asks for confirmation before the permanent delete below. Recycle and Delete proceed
+        // without a prompt.
+        if (_folderDeletionMode == FolderDeletionMode.Warn)
         {
             var answer = MessageBox.Show(
                 Application.Current.MainWindow,
