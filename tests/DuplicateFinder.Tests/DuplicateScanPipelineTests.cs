@@ -124,6 +124,16 @@ public sealed class DuplicateScanPipelineTests : IDisposable
     }
 
     [Fact]
+    public async Task An_unreadable_cache_file_starts_empty()
+    {
+        _tree.Write("a.bin", TestTree.Bytes(100_000, 8));
+        _tree.Write("b.bin", TestTree.Bytes(100_000, 8));
+        File.WriteAllText(_tree.CachePath, "{ not json");
+
+        Assert.Single(await Scan());
+    }
+
+    [Fact]
     public async Task Cancelling_ends_the_run_with_no_groups()
     {
         _tree.Write("a.bin", TestTree.Bytes(100, 7));

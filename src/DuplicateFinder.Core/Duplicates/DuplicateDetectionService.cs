@@ -16,6 +16,7 @@ public sealed class DuplicateDetectionService(
     ILogger<DuplicateDetectionService> logger) : IDuplicateDetectionService
 {
     private const int GroupIdLength = 12;
+    private const int ReportEvery = 64;
 
     public async Task<IReadOnlyList<DuplicateGroup>> FindDuplicatesAsync(IReadOnlyList<FileEntry> candidates, IProgress<ScanProgress> progress, CancellationToken cancellationToken)
     {
@@ -36,8 +37,9 @@ public sealed class DuplicateDetectionService(
                 lock (gate)
                 {
                     if (hashes is { } value) hashed.Add((file, value)); else failures++;
-                    done++;
-                    progress.Report(new ScanProgress($"{phase} ({done:N0} of {files.Count:N0})", start + 0.5 * done / files.Count, failures));
+                    // Every file would flood the window's queue; every 64th and the last are enough.
+                    if (++done % ReportEvery == 0 || done == files.Count)
+                        progress.Report(new ScanProgress($"{phase} ({done:N0} of {files.Count:N0})", start + 0.5 * done / files.Count, failures));
                 }
             }).ConfigureAwait(false);
             return hashed;
