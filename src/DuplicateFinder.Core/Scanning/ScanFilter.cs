@@ -35,14 +35,18 @@ public sealed class ScanFilter
     public bool IsExcludedPath(string path)
     {
         var root = Path.GetPathRoot(path) ?? "";
-        return _excludedPrefixes.Any(prefix => IsSameOrUnder(path, prefix))
+        return IsUnderExcludedPrefix(path)
             || path[root.Length..].Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Any(ProtectedFolderNames.Contains);
     }
 
-    /// <summary>Whether the walk enters a folder: links only when asked, and never an excluded one.</summary>
+    /// <summary>
+    /// Whether the walk enters a folder: links only when asked, and never an excluded one. The walk
+    /// has checked the folder's ancestors already, so only its own name is matched against the
+    /// protected folders.
+    /// </summary>
     public bool IncludesFolder(DirectoryInfo folder) =>
         (_request.IncludeReparsePoints || !folder.Attributes.HasFlag(FileAttributes.ReparsePoint))
-        && !IsExcludedPath(folder.FullName);
+        && !ProtectedFolderNames.Contains(folder.Name) && !IsUnderExcludedPrefix(folder.FullName);
 
     /// <summary>
     /// The file-level rules: links, system metadata files, extensions (exclude wins, an empty
@@ -89,6 +93,8 @@ public sealed class ScanFilter
     /// <summary>Keeps the prefixes whose folder still exists.</summary>
     public static IReadOnlyList<string> RemoveDeletedPathPrefixes(IEnumerable<string> prefixes) =>
         prefixes.Where(Directory.Exists).ToList();
+
+    private bool IsUnderExcludedPrefix(string path) => _excludedPrefixes.Any(prefix => IsSameOrUnder(path, prefix));
 
     private static bool IsSeparator(char c) => c == Path.DirectorySeparatorChar || c == Path.AltDirectorySeparatorChar;
 
