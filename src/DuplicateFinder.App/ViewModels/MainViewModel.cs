@@ -232,8 +232,9 @@ public partial class MainViewModel : ObservableObject, IScanUi
             // throws, every row stays in place.
             var removed = Results.Where(row => ScanFilter.IsSameOrUnder(row.Path, path)).ToList();
             foreach (var row in removed) Results.Remove(row);
-            _selected.RemoveAll(row => removed.Contains(row));
             DropSingletonGroups();
+            // Pruned after the singleton groups are dropped, so their rows leave the selection too.
+            _selected.RemoveAll(row => !Results.Contains(row));
             NotifyResultCommands();
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException or InvalidOperationException)
