@@ -585,13 +585,13 @@ public partial class MainViewModel : ObservableObject, IScanUi
             return false;
         // Values above the limit are refused before multiplying, so the byte value cannot overflow
         // a long.
-        if (megabytes > TerabytesAsMegabytes) return false;
+        if (megabytes > MaxMegabytes) return false;
         bytes = megabytes * 1024L * 1024L;
         return true;
     }
 
     // Largest whole-megabyte value whose byte conversion fits (2^43 − 1).
-    private const long TerabytesAsMegabytes = unchecked((long)0x7FF_FFFF_FFFF);
+    private const long MaxMegabytes = long.MaxValue / (1024L * 1024L);
 
     private static string ValidateSize(string? value) =>
         TryParseMegabytes(value, out _) ? ""
