@@ -167,7 +167,7 @@ public partial class MainViewModel : ObservableObject, IScanUi
 
         // Rows under the excluded folder are removed from the current results even when the
         // exclusion already existed, because the results may predate it.
-        var removedCount = Results.Count;
+        var countBefore = Results.Count;
         foreach (var row in Results.Where(row => ScanFilter.IsSameOrUnder(row.Path, excludedPath)).ToList())
             Results.Remove(row);
         DropSingletonGroups();
@@ -175,7 +175,7 @@ public partial class MainViewModel : ObservableObject, IScanUi
         // as singleton groups.
         _selected.RemoveAll(row => !Results.Contains(row));
         NotifyResultCommands();
-        var removed = removedCount - Results.Count;
+        var removed = countBefore - Results.Count;
         StatusText = folderAlreadyExcluded
             ? $"Folder already excluded. Removed {removed:N0} file(s) from current results."
             : $"Excluded {excludedPath}. Removed {removed:N0} file(s) from current results.";
@@ -383,27 +383,27 @@ public partial class MainViewModel : ObservableObject, IScanUi
         var choice = DeletePrompt.Ask(Application.Current.MainWindow, selected.Count, hasCompleteGroup);
         if (choice == DeleteChoice.Cancel) return;
 
-        var pluckedRows = new List<DuplicateRowViewModel>();
-        foreach (var groupPick in selected.GroupBy(row => row.GroupId))
+        var toRecycle = new List<DuplicateRowViewModel>();
+        foreach (var selectedGroup in selected.GroupBy(row => row.GroupId))
         {
-            var pickedGroup = groupPick.ToList();
+            var selectedRows = selectedGroup.ToList();
             // With KeepOne, a fully selected group keeps one file so that no content is lost. The
             // survivor is the path that sorts first, ignoring case, which makes the choice
             // repeatable.
-            if (choice == DeleteChoice.KeepOne && byGroup.TryGetValue(groupPick.Key, out var group)
-                && pickedGroup.Count >= group.Count)
+            if (choice == DeleteChoice.KeepOne && byGroup.TryGetValue(selectedGroup.Key, out var group)
+                && selectedRows.Count >= group.Count)
             {
-                var survivor = pickedGroup.OrderBy(row => row.Path, StringComparer.OrdinalIgnoreCase).First();
-                pickedGroup.Remove(survivor);
-                _logger.LogInformation("Kept {Path} so group {Group} is not emptied.", survivor.Path, groupPick.Key);
+                var survivor = selectedRows.OrderBy(row => row.Path, StringComparer.OrdinalIgnoreCase).First();
+                selectedRows.Remove(survivor);
+                _logger.LogInformation("Kept {Path} so group {Group} is not emptied.", survivor.Path, selectedGroup.Key);
             }
-            pluckedRows.AddRange(pickedGroup);
+            toRecycle.AddRange(selectedRows);
         }
 
         var recycled = 0;
         // A row leaves Results only after its file was recycled. A failure leaves the row in place
         // and is only logged, so the count reflects actual successes.
-        foreach (var row in pluckedRows)
+        foreach (var row in toRecycle)
         {
             try
             {
