@@ -46,17 +46,17 @@ public partial class DuplicateRowViewModel : ObservableObject
     {
         string[] units = ["B", "KB", "MB", "GB", "TB"];
         double size = bytes;
-        int u = 0;
+        int unit = 0;
         // Stops at TB, so 1024 TB or more stays in TB, e.g. "2048 TB".
-        while (size >= 1024 && u < units.Length - 1)
+        while (size >= 1024 && unit < units.Length - 1)
         {
             size /= 1024;
-            u++;
+            unit++;
         }
 
         // Below 1024 the exact count is shown, e.g. "512 B"; otherwise up to two decimals, e.g.
         // 1536 gives "1.5 KB".
-        return u == 0 ? $"{bytes} B" : $"{size:0.##} {units[u]}";
+        return unit == 0 ? $"{bytes} B" : $"{size:0.##} {units[unit]}";
     }
 
     /// <summary>
