@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
+using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -527,7 +528,7 @@ public partial class MainViewModel : ObservableObject, IScanUi
     private bool CanModifySelection() => !IsRunning && _selected.Count > 0;
     private bool CanExport() => !IsRunning && Results.Count > 0;
 
-    private bool TryBuildRequest(out ScanRequest? request)
+    private bool TryBuildRequest([NotNullWhen(true)] out ScanRequest? request)
     {
         request = null;
         // Each field's own error message is checked first, so the status names the field that
@@ -576,7 +577,7 @@ public partial class MainViewModel : ObservableObject, IScanUi
     /// An empty string is accepted and gives null bytes. NumberStyles.None allows digits only, so
     /// "-1", " 5" and "1.5" are rejected. Example: 2 MB becomes 2 × 1024 × 1024 = 2,097,152 bytes.
     /// </summary>
-    private static bool TryParseMegabytes(string? text, out long? bytes)
+    private static bool TryParseMegabytes(string text, out long? bytes)
     {
         bytes = null;
         if (text.Length == 0) return true;
@@ -593,7 +594,7 @@ public partial class MainViewModel : ObservableObject, IScanUi
     // Largest whole-megabyte value whose byte conversion fits (2^43 − 1).
     private const long MaxMegabytes = long.MaxValue / (1024L * 1024L);
 
-    private static string ValidateSize(string? value) =>
+    private static string ValidateSize(string value) =>
         TryParseMegabytes(value, out _) ? ""
         : "Enter a whole number of megabytes using digits only, or leave empty.";
 
