@@ -3,7 +3,7 @@ using DuplicateFinder.Core.Models;
 
 namespace DuplicateFinder.App.ViewModels;
 
-/// <summary>One leaf shown in the results table.</summary>
+/// <summary>One file shown in the results table.</summary>
 public partial class DuplicateRowViewModel : ObservableObject
 {
     public DuplicateRowViewModel(DuplicateGroup group, FileEntry file, bool isOddMatchGroup = false)
